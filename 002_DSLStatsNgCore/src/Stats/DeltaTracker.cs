@@ -69,7 +69,7 @@ public sealed class DeltaTracker
             crc.Down,
             fec.Down,
             hec.Down, hec.Up,
-            rsCorr.Down, ohErr.Down, ohErr.Up, rsUncorr.Down, rsUncorr.Up, es.Down, es.Up, rsCorr.Up, ses.Down, ses.Up,
+            rsCorr.Down, ohErr.Down, ohErr.Up, rsUncorr.Down, rsUncorr.Up, es.Down, es.Up, fec.Up, ses.Down, ses.Up,
             rtxTx.Down, rtxTx.Up, rtxC.Down, rtxC.Up, rtxUc.Down, rtxUc.Up, leftrs.Down, leftrs.Up,
             bitswapDown, bitswapUp, los.Down, los.Up, lof.Down, lof.Up, lom.Down, lom.Up);
     }

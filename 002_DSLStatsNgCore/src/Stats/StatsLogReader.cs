@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -10,6 +11,20 @@ public static class StatsLogReader
 
     public static string GetFilePath(string dataDirectory, DateTime localDate) =>
         Path.Combine(GetDailyFolder(dataDirectory, localDate), "Stats.log");
+
+    /// <summary>
+    /// The Stats.log of every daily folder (named yyyy-MM-dd) that has one, oldest first. A missing
+    /// data folder gives none.
+    /// </summary>
+    public static IReadOnlyList<string> GetDailyFiles(string dataDirectory) => Directory.Exists(dataDirectory)
+        ? Directory.GetDirectories(dataDirectory)
+            .Where(folder => DateTime.TryParseExact(Path.GetFileName(folder), "yyyy-MM-dd",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+            .Order(StringComparer.Ordinal)
+            .Select(folder => Path.Combine(folder, "Stats.log"))
+            .Where(File.Exists)
+            .ToList()
+        : [];
 
     /// <summary>
     /// position is a byte offset that only moves past consumed lines. It is reset to 0 when the
