@@ -19,15 +19,11 @@ public class SamplerTests
             config.Sampling.IntervalSeconds = 1;
             config.Sampling.SampleTones = true;
         });
-        var engine = new SamplingEngine(store, RouterProfileStore.Load(), new StatsUploader("test"));
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var run = engine.RunAsync(stop.Token);
         var statsLog = StatsLogReader.GetFilePath(folder.DataPath, DateTime.Now);
         var bitloading = Path.Combine(Path.GetDirectoryName(statsLog)!, "Bitloading.log");
-        while (!File.Exists(Path.Combine(Path.GetDirectoryName(statsLog)!, "HLog.log")) && !stop.IsCancellationRequested)
-            await Task.Delay(50);
-        await stop.CancelAsync();
-        await run;
+
+        await RunUntilAsync(new SamplingEngine(store, RouterProfileStore.Load(), new StatsUploader("test")),
+            () => File.Exists(Path.Combine(Path.GetDirectoryName(statsLog)!, "HLog.log")));
 
         Assert.True(StatsSample.TryParse(File.ReadLines(statsLog).First(), out var sample));
         Assert.True((DateTime.Now - sample.Timestamp).Duration() < TimeSpan.FromMinutes(1));
@@ -36,6 +32,29 @@ public class SamplerTests
         Assert.Equal("V2,17a,PTM,15", Fields(sample, 112, 83, 11, 132));
         Assert.EndsWith(",0,5,7", File.ReadLines(bitloading).First());
         Assert.False(StatsSample.TryParse("2026-12-14,10:00:00,1,2", out _));
+    }
+
+    [Fact]
+    public async Task ARalinkProfileSendsItsPrefixAsTheCommandAndUsesTheRalinkParser()
+    {
+        using var router = Agent.StartRouter();
+        using var folder = new TestFolder();
+        var routers = Directory.CreateDirectory(Path.Combine(folder.Path, "routers")).FullName;
+        File.WriteAllText(Path.Combine(routers, "ralink.json"), """{ "id": "rt", "displayName": "Ralink", "family": "Ralink" }""");
+        var store = folder.WriteConfig(config =>
+        {
+            Agent.UseRouter(config, router);
+            (config.Router.Profile, config.Router.CommandPrefix) = ("rt", "adslstat");
+            (config.Sampling.IntervalSeconds, config.Sampling.SampleTones) = (1, true);
+        });
+        var statsLog = StatsLogReader.GetFilePath(folder.DataPath, DateTime.Now);
+
+        await RunUntilAsync(new SamplingEngine(store, RouterProfileStore.Load(routers), new StatsUploader("test")),
+            () => File.Exists(statsLog));
+
+        Assert.True(StatsSample.TryParse(File.ReadLines(statsLog).First(), out var sample));
+        Assert.Equal("16000,1000,6.5,8,18000,ADSL2+", Fields(sample, 3, 4, 5, 6, 9, 125));
+        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(statsLog)!));
     }
 
     [Fact]
@@ -54,9 +73,11 @@ public class SamplerTests
     }
 
     [Fact]
-    public async Task ASecondSamplerOnTheSameFolderIsRefusedAndAFailedReadDoesNotStopTheFirst()
+    public async Task ASecondSamplerIsRefusedAndAFailedReadDoesNotStopTheFirstNorTheRetention()
     {
         using var folder = new TestFolder();
+        var old = Directory.CreateDirectory(StatsLogReader.GetDailyFolder(folder.DataPath, DateTime.Today.AddDays(-3)));
+        var kept = Directory.CreateDirectory(StatsLogReader.GetDailyFolder(folder.DataPath, DateTime.Today.AddDays(-2)));
         int closedPort;
         using (var router = Agent.StartRouter()) closedPort = router.Port;
         var store = folder.WriteConfig(config =>
@@ -64,6 +85,7 @@ public class SamplerTests
             config.Router.Host = "127.0.0.1";
             config.Router.Port = closedPort;
             config.Sampling.IntervalSeconds = 1;
+            config.Sampling.DataRetentionDays = 2;
         });
         Assert.False(SamplingEngine.IsSamplerRunning(folder.DataPath));
         using var stop = new CancellationTokenSource();
@@ -71,6 +93,8 @@ public class SamplerTests
         await Task.Delay(1500);
 
         Assert.False(first.IsCompleted);
+        Assert.False(Directory.Exists(old.FullName));
+        Assert.True(Directory.Exists(kept.FullName));
         Assert.True(SamplingEngine.IsSamplerRunning(folder.DataPath));
         var second = new SamplingEngine(store, RouterProfileStore.Load(), new StatsUploader("test"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => second.RunAsync(CancellationToken.None));
@@ -78,6 +102,15 @@ public class SamplerTests
         await stop.CancelAsync();
         await first;
         Assert.False(SamplingEngine.IsSamplerRunning(folder.DataPath));
+    }
+
+    private static async Task RunUntilAsync(SamplingEngine engine, Func<bool> done)
+    {
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var run = engine.RunAsync(stop.Token);
+        while (!done() && !stop.IsCancellationRequested) await Task.Delay(50);
+        await stop.CancelAsync();
+        await run;
     }
 
     private static string Fields(StatsSample sample, params int[] numbers) => string.Join(',', numbers.Select(sample.Get));
