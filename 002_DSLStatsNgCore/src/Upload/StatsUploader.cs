@@ -57,7 +57,9 @@ public sealed class StatsUploader
                 ? new UploadResult(true, Count("imported"), Count("skipped"), Message: Text("message"))
                 : new UploadResult(false, Error: Text("error") ?? $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}: {body}".Trim());
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException)
+        // A cancelled call propagates; a timed-out one is a failed upload.
+        catch (Exception ex) when (ex is HttpRequestException or UriFormatException ||
+                                   (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             return new UploadResult(false, Error: ex.Message);
         }
