@@ -18,16 +18,18 @@ public static class CommandHelpers
 
     /// <summary>
     ///     Logs in to the router, reads the statistics and prints what was parsed; with raw the stats
-    ///     output is printed first. False when the router can't be reached or logged in to, or the
-    ///     output parses to nothing.
+    ///     output is printed first. The configured profile is looked up in profiles, which picks the
+    ///     parser. False when the router can't be reached or logged in to, or the output parses to
+    ///     nothing.
     /// </summary>
-    public static async Task<bool> TestConnectionAsync(AppConfig config, CancellationToken cancellationToken, bool raw = false)
+    public static async Task<bool> TestConnectionAsync(
+        AppConfig config, RouterProfileStore profiles, CancellationToken cancellationToken, bool raw = false)
     {
         var router = config.Router;
         Output.Info($"Connecting to {router.Host}:{router.Port} (profile: {router.Profile})...");
         try
         {
-            var family = RouterReader.ResolveFamily(router, RouterProfileStore.Load());
+            var family = RouterReader.ResolveFamily(router, profiles);
             await using var session = await TelnetSession.OpenAsync(router, cancellationToken);
             Output.Success($"Logged in as '{router.Username}'.");
             var data = await RouterReader.ReadAsync(session, router, family, cancellationToken, raw

@@ -176,7 +176,7 @@ public sealed class SetupCommand : AsyncCommand<SetupSettings>
             {
                 // The tests run without the command's cancellation token. Their results do not
                 // affect the exit code.
-                await CommandHelpers.TestConnectionAsync(config, CancellationToken.None)
+                await CommandHelpers.TestConnectionAsync(config, profileStore, CancellationToken.None)
                     .ConfigureAwait(false);
                 // The upload test is skipped, without a message, when no key is set.
                 if (config.Upload.Enabled && !string.IsNullOrWhiteSpace(config.Upload.UploadKey))

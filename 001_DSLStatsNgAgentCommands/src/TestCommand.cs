@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using DSLStatsNg.Core.Config;
+using DSLStatsNg.Core.Routers;
 using JetBrains.Annotations;
 using Spectre.Console.Cli;
 
@@ -44,6 +45,9 @@ public sealed class TestCommand : AsyncCommand<TestSettings>
     {
         var store = ConfigStore.Load(settings.ConfigPath);
         var config = store.Config;
+        // As in setup, the router profiles sit in a "routers" folder beside the configuration file.
+        var profiles = RouterProfileStore.Load(
+            Path.Combine(Path.GetDirectoryName(store.ConfigPath) ?? ".", "routers"));
         // With neither flag, or with both, both tests run.
         var both = !settings.Connection && !settings.Upload;
         var ok = true;
@@ -53,7 +57,7 @@ public sealed class TestCommand : AsyncCommand<TestSettings>
             Output.Heading("Router connection");
             // The plain &= does not short-circuit, so the upload test still runs after a router
             // failure. A single failure is enough to make ok false.
-            ok &= await CommandHelpers.TestConnectionAsync(config, cancellationToken, settings.Raw);
+            ok &= await CommandHelpers.TestConnectionAsync(config, profiles, cancellationToken, settings.Raw);
         }
 
         if (both || settings.Upload)

@@ -22,6 +22,27 @@ public class RouterConnectionTests
     }
 
     [Fact]
+    public async Task TestConnectionUsesTheRalinkParserOfTheProfileBesideTheConfig()
+    {
+        using var router = Agent.StartRouter();
+        using var folder = new TestFolder();
+        var routers = Directory.CreateDirectory(Path.Combine(folder.Path, "routers")).FullName;
+        File.WriteAllText(Path.Combine(routers, "ralink.json"), """{ "id": "rt", "displayName": "Ralink", "family": "Ralink" }""");
+        folder.WriteConfig(config =>
+        {
+            Agent.UseRouter(config, router);
+            (config.Router.Profile, config.Router.CommandPrefix) = ("rt", "adslstat");
+        });
+
+        var (exitCode, output) = await Agent.RunAsync("test", "--connection", "-c", folder.ConfigPath);
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Parsed (Ralink parser)", output);
+        Assert.Contains("Sync rate:     16000 / 1000 kbps down/up", output);
+        Assert.Contains("SNR margin:    6.5 / 8 dB down/up", output);
+    }
+
+    [Fact]
     public async Task TestConnectionFailsOnARefusedLoginAndOnAClosedPort()
     {
         using var folder = new TestFolder();
