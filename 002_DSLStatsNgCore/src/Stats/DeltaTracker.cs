@@ -86,14 +86,14 @@ public sealed class DeltaTracker
         _losUp = _losDown = _lofUp = _lofDown = _lomUp = _lomDown = 0;
     }
 
-    private static (long Down, long Up) Delta(ref long oldUp, ref long oldDown, double? newUpValue, double? newDownValue)
+    private (long Down, long Up) Delta(ref long oldUp, ref long oldDown, double? newUpValue, double? newDownValue)
     {
         long newUp = Round(newUpValue), newDown = Round(newDownValue);
         long deltaDown = 0, deltaUp = 0;
 
-        // Both stored values zero means no baseline yet, so the new values are only stored and
-        // report no increase.
-        if (oldUp > 0 || oldDown > 0 || (newUp == 0 && newDown == 0))
+        // Before the first sample (or after Reset) there is no baseline yet, so the new values are
+        // only stored and report no increase. Afterwards a stored zero is a real reading.
+        if (_havePreviousSample || oldUp > 0 || oldDown > 0 || (newUp == 0 && newDown == 0))
         {
             if (newDown >= oldDown && newUp >= oldUp)
             { deltaDown = newDown - oldDown; deltaUp = newUp - oldUp; }
