@@ -79,13 +79,13 @@ public sealed class SetupCommand : AsyncCommand<SetupSettings>
 
         // The profile's SecondStage decides the default when it is set. Otherwise the default is
         // "yes" only if a shell command is already configured.
-        var securePrompt = new ConfirmationPrompt("Does the router need a shell command (e.g. 'sh') after login?")
+        var shellCommandPrompt = new ConfirmationPrompt("Does the router need a shell command (e.g. 'sh') after login?")
         {
             DefaultValue =
                 profile?.SecondStage ??
                 !string.IsNullOrWhiteSpace(config.Router.ShellCommand)
         };
-        if (AnsiConsole.Prompt(securePrompt))
+        if (AnsiConsole.Prompt(shellCommandPrompt))
         {
             // An already configured shell command beats the profile's, which beats "sh". Switching
             // profiles therefore keeps the old value as the default.

@@ -58,11 +58,11 @@ public sealed class DeltaTracker
         }
 
         // Suppress implausibly large ES increments.
-        const long maxDailyIncrement = 60;
+        const long maxEsIncrement = 60;
         // Each direction is zeroed separately; the stored ES counters have already advanced, so
         // the dropped amount is never reported later.
-        if (es.Down > maxDailyIncrement) es = (0, es.Up);
-        if (es.Up > maxDailyIncrement) es = (es.Down, 0);
+        if (es.Down > maxEsIncrement) es = (0, es.Up);
+        if (es.Up > maxEsIncrement) es = (es.Down, 0);
 
         // Positional; must follow the DeltaValues field order.
         return new DeltaValues(

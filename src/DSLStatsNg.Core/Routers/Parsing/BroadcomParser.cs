@@ -28,7 +28,7 @@ public static partial class BroadcomParser
         var maxSeen = false;
         var rateSeen = false;
         int ohfCount = 0, rsCorrCount = 0, rsUncorrCount = 0, inpCount = 0;
-        int inpReinCount = 0, delayCount = 0, upstreamDataCount = 0;
+        int inpReinCount = 0, delayCount = 0, interleaveDepthCount = 0;
 
         for (int i = 0; i < lines.Length; i++)
         {
@@ -212,14 +212,14 @@ public static partial class BroadcomParser
                 {
                     // The first two D: lines fill bearers 0 and 1. A third or later one is parsed
                     // but discarded.
-                    upstreamDataCount++;
+                    interleaveDepthCount++;
                     var (down, up) = OutputParsers.ParsePair(line);
-                    if (upstreamDataCount == 1)
+                    if (interleaveDepthCount == 1)
                     {
                         data.InterleaveB0Down = down;
                         data.InterleaveB0Up = up;
                     }
-                    else if (upstreamDataCount == 2)
+                    else if (interleaveDepthCount == 2)
                     {
                         data.InterleaveB1Down = down;
                         data.InterleaveB1Up = up;
