@@ -2,8 +2,8 @@ using System.ComponentModel;
 using DSLStatsNg.Core.Config;
 using DSLStatsNg.Core.Engine;
 using DSLStatsNg.Core.Routers;
+using DSLStatsNg.Core.Upload;
 using JetBrains.Annotations;
-using Microsoft.Extensions.Logging;
 using Spectre.Console.Cli;
 
 namespace DSLStatsNg.Agent.Commands;
@@ -91,7 +91,7 @@ public sealed class UploadNowCommand : AsyncCommand<ConfigSettings>
         // Router profiles are loaded without an explicit directory here, unlike in setup.
         var engine = new SamplingEngine(
             store, RouterProfileStore.Load(),
-            new Core.Upload.StatsUploader("DSLStats NG Agent"));
+            new StatsUploader(CommandHelpers.UserAgent));
         Output.Info("Uploading any pending Stats.log lines...");
 
         var result = await engine.UploadPendingAsync(cancellationToken);

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Linq;
 using DSLStatsNg.Core.Config;
 using DSLStatsNg.Core.Routers;
 using JetBrains.Annotations;

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -244,9 +242,9 @@ public static class SecretProtector
         if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(plainText)) return plainText;
         try
         {
-            var cipher = System.Security.Cryptography.ProtectedData.Protect(
-                System.Text.Encoding.UTF8.GetBytes(plainText), null,
-                System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            var cipher = ProtectedData.Protect(
+                Encoding.UTF8.GetBytes(plainText), null,
+                DataProtectionScope.LocalMachine);
             return DpapiPrefix + Convert.ToBase64String(cipher);
         }
         catch (CryptographicException)
@@ -270,9 +268,9 @@ public static class SecretProtector
         {
             // Malformed base64 raises FormatException, which is reported as null.
             var cipher = Convert.FromBase64String(storedValue[DpapiPrefix.Length..]);
-            var clear = System.Security.Cryptography.ProtectedData.Unprotect(
-                cipher, null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
-            return System.Text.Encoding.UTF8.GetString(clear);
+            var clear = ProtectedData.Unprotect(
+                cipher, null, DataProtectionScope.LocalMachine);
+            return Encoding.UTF8.GetString(clear);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException)
         {
