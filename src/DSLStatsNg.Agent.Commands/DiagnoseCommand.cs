@@ -83,11 +83,9 @@ public sealed class DiagnoseCommand : AsyncCommand<ConfigSettings>
         }
 
         // Just as in status, pending data is shown only when Bytes > 0.
-        switch (Diagnostics.GetPending(store.DataDirectory, state))
+        if (Diagnostics.GetPending(store.DataDirectory, state) is { Bytes: > 0 } pending)
         {
-            case { Bytes: > 0 } pending:
-                Output.Warning($"Pending:       {pending.Lines} line(s), {pending.Bytes:N0} bytes waiting to upload");
-                break;
+            Output.Warning($"Pending:       {pending.Lines} line(s), {pending.Bytes:N0} bytes waiting to upload");
         }
 
         Output.Heading("Recent log");

@@ -50,11 +50,9 @@ public sealed class StatusCommand : AsyncCommand<ConfigSettings>
 
         // The property pattern prints a line only when Bytes > 0. With nothing pending, nothing is
         // shown.
-        switch (Diagnostics.GetPending(store.DataDirectory, state))
+        if (Diagnostics.GetPending(store.DataDirectory, state) is { Bytes: > 0 } pending)
         {
-            case { Bytes: > 0 } pending:
-                Output.Warning($"Pending:       {pending.Lines} line(s), {pending.Bytes:N0} bytes not yet uploaded");
-                break;
+            Output.Warning($"Pending:       {pending.Lines} line(s), {pending.Bytes:N0} bytes not yet uploaded");
         }
 
         Output.Heading("Last sample");

@@ -196,8 +196,7 @@ public static partial class OutputParsers
         foreach (var raw in output.Split('\n'))
         {
             var line = raw.Trim();
-            if (!line.StartsWith("Vectoring state", StringComparison.OrdinalIgnoreCase) &&
-                !line.Contains("Vectoring state", StringComparison.OrdinalIgnoreCase))
+            if (!line.Contains("Vectoring state", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
